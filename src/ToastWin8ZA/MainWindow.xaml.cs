@@ -278,7 +278,7 @@ namespace ToastWin8ZA
 			//  Adding event handling for clicking the toast
 			Toast.Activated += ToastClicked;
 			Toast.Dismissed += ToastDismissed;
-			Toast.Failed += ToastClicked;
+			Toast.Failed += ToastFailed;
 
 			Notifier = ToastNotificationManager.CreateToastNotifier(APP_ID);
 			Notifier.Show(Toast);
