@@ -10,6 +10,14 @@ namespace Tests
 {
     public class StreamStringTests
     {
+        // Hands out at most 7 bytes a read, as a pipe may.
+        private class ChunkedStream : MemoryStream
+        {
+            public ChunkedStream(byte[] bytes) : base(bytes) { }
+
+            public override int Read(byte[] buffer, int offset, int count) => base.Read(buffer, offset, Math.Min(count, 7));
+        }
+
         [Fact]
         public async Task ClickReportCrossesThePipeAfterTheHandshake()
         {
@@ -50,6 +58,7 @@ namespace Tests
 
             stream.Position = 0;
             Assert.Equal(text, new StreamString(stream).ReadString());
+            Assert.Equal(text, new StreamString(new ChunkedStream(bytes)).ReadString());
         }
 
         [Fact]
@@ -57,7 +66,7 @@ namespace Tests
         {
             var stream = new MemoryStream();
 
-            Assert.Equal(70002, new StreamString(stream).WriteString(new string('a', 35000)));
+            Assert.Equal(65537, new StreamString(stream).WriteString(new string('a', 35000)));
 
             byte[] bytes = stream.ToArray();
             Assert.Equal(65537, bytes.Length);

@@ -19,10 +19,21 @@ namespace ZADotNetStreamString
         {
             // Length prefix is two bytes, high byte first, counting bytes rather than characters;
             // a 300-byte payload arrives as 1 then 44.
-            int len = ioStream.ReadByte() * 256;
-            len += ioStream.ReadByte();
+            // A stream that ends before the prefix is complete yields null.
+            int high = ioStream.ReadByte();
+            int low = ioStream.ReadByte();
+            if (high < 0 || low < 0)
+            {
+                return null;
+            }
+            int len = high * 256 + low;
             var inBuffer = new byte[len];
-            ioStream.Read(inBuffer, 0, len);
+            // A stream may deliver the payload in several reads.
+            int offset = 0, count;
+            while (offset < len && (count = ioStream.Read(inBuffer, offset, len - offset)) > 0)
+            {
+                offset += count;
+            }
 
             return streamEncoding.GetString(inBuffer);
         }
@@ -41,7 +52,7 @@ namespace ZADotNetStreamString
             ioStream.Write(outBuffer, 0, len);
             ioStream.Flush();
 
-            return outBuffer.Length + 2;
+            return len + 2;
         }
     }
 }
