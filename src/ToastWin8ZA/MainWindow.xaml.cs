@@ -147,15 +147,15 @@ namespace ToastWin8ZA
 					}
 					else
 					{
-						string type = Args[1].ToUpper();
-						string language = Args[2];
+						string language = Args[1].ToUpper();
+						string type = Args[2];
 
 						var res = Properties.Resources.ResourceManager;
 						// Keys are the uppercased first argument, an underscore, the second
 						// argument unchanged, then 1 or 2; arguments en and VIRUS look up
 						// EN_VIRUS1 and EN_VIRUS2.
-						Args[1] = res.GetString(string.Format("{0}_{1}1", type, language));
-						Args[2] = res.GetString(string.Format("{0}_{1}2", type, language));
+						Args[1] = res.GetString(string.Format("{0}_{1}1", language, type));
+						Args[2] = res.GetString(string.Format("{0}_{1}2", language, type));
 						// A missing key gives null, and either missing line falls back to the
 						// default text.
 						if(Args[1] == null || Args[2] == null)
