@@ -211,7 +211,7 @@ namespace ToastWin8ZA
 			int nTries = 0;
 			// At most two 15-second attempts, so a click can block up to 30 seconds before the
 			// process exits.
-			while ((!bConnected) && (nTries < (int)2))
+			while ((!bConnected) && (nTries < 2))
 			{
 				// Trying to connect to server within a dedicated time frame (15 sec)
 				try
@@ -219,7 +219,7 @@ namespace ToastWin8ZA
 					pipeStream.Connect(15000);
 					bConnected = true;
 				}
-				catch (TimeoutException ex)
+				catch (TimeoutException)
 				{
 					nTries++;
 				}
@@ -353,9 +353,7 @@ namespace ToastWin8ZA
 
 			IntPtr handle = interopHelper.Handle;
 			// MONITOR_DEFAULTTOPRIMARY yields the primary monitor when the window lies on none.
-			IntPtr monitor = MonitorFromWindow(handle, MONITOR_DEFAULTTOPRIMARY);
-
-			return monitor;
+			return MonitorFromWindow(handle, MONITOR_DEFAULTTOPRIMARY);
 		}
 
 		private bool IsMetroVisible()

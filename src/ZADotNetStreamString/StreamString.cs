@@ -45,7 +45,7 @@ namespace ZADotNetStreamString
             // Two bytes cannot hold more than 65535, so longer payloads are cut to that size.
             if (len > ushort.MaxValue)
             {
-                len = (int)ushort.MaxValue;
+                len = ushort.MaxValue;
             }
             ioStream.WriteByte((byte)(len / 256));
             ioStream.WriteByte((byte)(len & 255));
